@@ -304,6 +304,9 @@ namespace ATHENA.Integration
                 string url = _baseUrl + "/api/integration/" + _guid + "/products/" + productId + "/delete";
                 var req = CreateRequest(url, "POST");
                 AddAuthHeader(req);
+                // The POST has no body; Content-Length: 0 is set so that runtimes which would
+                // otherwise leave the header out do not get 411 Length Required.
+                req.ContentLength = 0;
 
                 using (var resp = (HttpWebResponse)req.GetResponse())
                     return ApiResult<bool>.Success(
