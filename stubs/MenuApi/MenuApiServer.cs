@@ -179,9 +179,10 @@ namespace MenuApi
                 if (value.EndsWith("\r\n")) value = value.Substring(0, value.Length - 2);
                 string name = HeaderParam(head, "name");
                 if (name == null) continue;
-                if (name == "resim" && HeaderParam(head, "filename") != null)
+                string partFile = HeaderParam(head, "filename");
+                if (name == "resim" && partFile != null)
                 {
-                    fileName = HeaderParam(head, "filename");
+                    fileName = partFile;
                     image = value;
                 }
                 else
