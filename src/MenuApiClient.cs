@@ -319,7 +319,10 @@ namespace ATHENA.Integration
                 // logged and does not set LastError.
                 var httpResp = wex.Response as HttpWebResponse;
                 if (httpResp != null && httpResp.StatusCode == HttpStatusCode.NotFound)
+                {
+                    httpResp.Close();
                     return ApiResult<bool>.Success(false);
+                }
 
                 LastError = ParseWebException("DeleteProduct", wex);
                 return ApiResult<bool>.Fail(LastError);

@@ -243,6 +243,15 @@ namespace ATHENA.Integration
                 {
                     currentOperation++;
 
+                    // Aynı isimde birden fazla lokal satır varsa yalnızca ilki gönderilir
+                    if (!ReferenceEquals(localByName[local.MatchKey], local))
+                    {
+                        OnProgress(currentOperation, totalOperations, local.Name, "Aynı isimde ürün, atlanıyor", SyncAction.Skipping);
+                        result.Skipped++;
+                        result.Warnings.Add(string.Format("'{0}' - Aynı isimde ürün olduğu için atlandı", local.Name));
+                        continue;
+                    }
+
                     ProductRow matched;
                     bool foundOnServer = serverByName.TryGetValue(local.MatchKey, out matched);
 
@@ -506,8 +515,8 @@ namespace ATHENA.Integration
             string str = Convert.ToString(val);
             decimal result;
 
-            // Önce invariant culture dene
-            if (decimal.TryParse(str, NumberStyles.Any, CultureInfo.InvariantCulture, out result))
+            // Önce invariant culture dene (binlik ayırıcısız, "12,50" yerel kültüre kalır)
+            if (decimal.TryParse(str, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
                 return result;
 
             // Sonra current culture dene

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using ATHENA.Integration;
 using Xunit;
@@ -16,7 +17,7 @@ namespace MenuIntegration.Tests
             public TableProvider(params object[][] rows)
             {
                 foreach (var column in new[] { "ID", "AD", "KATEGORI", "FIYAT", "RESIM" })
-                    _table.Columns.Add(column, column == "FIYAT" ? typeof(decimal) : typeof(string));
+                    _table.Columns.Add(column, typeof(object));
                 foreach (var row in rows) _table.Rows.Add(row);
             }
 
@@ -39,16 +40,21 @@ namespace MenuIntegration.Tests
                 var erp = new TableProvider(
                     new object[] { "1", " ayran ", "İçecek", 6m, null },
                     new object[] { "2", "Su", "İçecek", 3m, null },
-                    new object[] { "3", "Çay", "Sıcak", 4m, StandIn.Png },
-                    new object[] { "4", " ", "İçecek", 1m, null });
+                    new object[] { "3", "Çay", "Sıcak", "4,50", StandIn.Png },
+                    new object[] { "4", " ", "İçecek", 1m, null },
+                    new object[] { "5", "çay ", "Sıcak", 4m, null });
                 var sync = new MenuSyncService(client, erp, "erp");
                 var events = new List<SyncProgressEventArgs>();
                 sync.Progress += (s, e) => events.Add(e);
 
-                var result = sync.Sync();
+                var culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+                SyncResult result;
+                try { result = sync.Sync(); }
+                finally { CultureInfo.CurrentCulture = culture; }
 
                 Assert.True(result.Success, string.Join("; ", result.Errors));
-                Assert.Equal(new[] { 3, 1, 1, 1, 1 }, new[] { result.TotalLocalItems, result.Added, result.Updated, result.Skipped, result.Deleted });
+                Assert.Equal(new[] { 4, 1, 1, 2, 1 }, new[] { result.TotalLocalItems, result.Added, result.Updated, result.Skipped, result.Deleted });
                 foreach (var action in new[] { SyncAction.Adding, SyncAction.Updating, SyncAction.Skipping, SyncAction.Deleting })
                     Assert.Contains(events, e => e.Action == action);
                 Assert.Equal(100, events.Last().Percentage);
@@ -56,6 +62,7 @@ namespace MenuIntegration.Tests
                 var server = sync.GetServerProducts().Data.ToDictionary(p => LocalProduct.NormalizeName(p.URUN_ADI));
                 Assert.Equal(new[] { "ayran", "su", "çay" }, server.Keys);
                 Assert.Equal(6m, server["ayran"].FIYAT);
+                Assert.Equal(4.5m, server["çay"].FIYAT);
                 Assert.EndsWith(".png", server["çay"].RESIM_YOL);
             }
         }
