@@ -339,11 +339,11 @@ namespace ATHENA.Integration
         {
             // Deletes one at a time from a single fetched list; the count includes only deletes
             // that returned OK or No Content.
-            var temp = GetProducts();
-            if (!temp.Ok) return ApiResult<int>.Fail(temp.Error);
+            var products = GetProducts();
+            if (!products.Ok) return ApiResult<int>.Fail(products.Error);
 
             int count = 0;
-            foreach (var p in temp.Data)
+            foreach (var p in products.Data)
             {
                 var del = DeleteProduct(p.ID);
                 if (del.Ok && del.Data) count++;
