@@ -95,7 +95,7 @@ namespace ATHENA.Integration
             // Only the guid is required; a missing user or pass becomes an empty string in the
             // constructor.
             if (string.IsNullOrEmpty(guid))
-                throw new System.IO.InvalidDataException("menu.dat içinde Guid bulunamadı.");
+                throw new InvalidDataException("menu.dat içinde Guid bulunamadı.");
 
             return new MenuApiClient(baseUrl, guid, user, pass);
         }
